@@ -1,0 +1,29 @@
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MelreNix.Tests
+{
+    public class LoggerTests
+    {
+        [Fact]
+        public void LogWritesIntoLogDirectory_ExceptBetweenCloseAndContinue()
+        {
+            Logger.Init(false);
+            Logger.Log("first line");
+            Logger.LogError("second line");
+            Logger.Close();
+            Logger.LogWarning("line while closed");
+            Logger.Continue();
+            Logger.Log("line after continue");
+
+            Assert.Equal(Path.GetFullPath(Logger.logDirectoryPath), Path.GetDirectoryName(Path.GetFullPath(Logger.GetLogPath())));
+            string log = File.ReadAllText(Logger.GetLogPath());
+            Assert.Contains("first line", log);
+            Assert.Contains("second line", log);
+            Assert.DoesNotContain("line while closed", log);
+            Assert.Contains("line after continue", log);
+        }
+    }
+}
