@@ -462,12 +462,19 @@ namespace MelreNix
         }
         /// <summary>
         /// Attaches to the already running game by process ID and polls it every second.
-        /// GetProcessById throws when the ID is not running instead of returning null.
+        /// GetProcessById throws when the ID is not running, which counts as not found.
         /// </summary>
         void RunGame(string path, string arg)
         {
             Logger.Log("Trying to get 63 Days process ID");
-            runningGameProcess = Process.GetProcessById(App.DCProcId);
+            try
+            {
+                runningGameProcess = Process.GetProcessById(App.DCProcId);
+            }
+            catch (ArgumentException)
+            {
+                runningGameProcess = null;
+            }
             if (runningGameProcess == null)
             {
                 Logger.LogError("Process not found. Was looking for Process with ID: " + App.DCProcId + "\nExiting MelreNix");
