@@ -23,9 +23,8 @@ namespace MelreNix
         }
 
         /// <summary>
-        /// These paths are relative. ReadFile and WriteConfig resolve them against the process's
-        /// current directory, while the existence checks resolve them against the application base
-        /// directory.
+        /// These paths are relative to the application base directory, against which every read,
+        /// write and existence check resolves them.
         /// </summary>
         const string gameIniPath = "..\\Saved\\Config\\WindowsNoEditor\\Game.ini";
         const string gameUserIniPath = "..\\Saved\\Config\\WindowsNoEditor\\GameUserSettings.ini";
@@ -273,6 +272,7 @@ namespace MelreNix
         private string[] ReadFile(string path)
         {
             var CurrentDir = AppDomain.CurrentDomain.BaseDirectory;
+            path = System.IO.Path.Combine(CurrentDir, path);
             string[] configLines = new string[0];
 
             if (File.Exists(path))
@@ -308,7 +308,7 @@ namespace MelreNix
             if (File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, gameUserIniPath)))
             {
                 #region
-                using (System.IO.StreamReader file = new System.IO.StreamReader(gameUserIniPath, System.Text.Encoding.UTF8))
+                using (System.IO.StreamReader file = new System.IO.StreamReader(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, gameUserIniPath), System.Text.Encoding.UTF8))
                 {
                     string[] configLines;
                     string content;
@@ -386,14 +386,14 @@ namespace MelreNix
                     file.Close();
                     Logger.Log("Writing changed config: " + gameUserIniPath);
                     // Encoding.UTF8 writes a byte order mark at the start of the file.
-                    System.IO.File.WriteAllLines(gameUserIniPath, configLines, System.Text.Encoding.UTF8);
+                    System.IO.File.WriteAllLines(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, gameUserIniPath), configLines, System.Text.Encoding.UTF8);
                 }
                 #endregion
             }
             if (File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, gameIniPath)))
             {
                 #region
-                using (System.IO.StreamReader file = new System.IO.StreamReader(gameIniPath, System.Text.Encoding.UTF8))
+                using (System.IO.StreamReader file = new System.IO.StreamReader(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, gameIniPath), System.Text.Encoding.UTF8))
                 {
                     string[] configLines;
                     string content;
@@ -443,7 +443,7 @@ namespace MelreNix
 
                     file.Close();
                     Logger.Log("Writing changed config: " + gameIniPath);
-                    System.IO.File.WriteAllLines(gameIniPath, configLines, System.Text.Encoding.UTF8);
+                    System.IO.File.WriteAllLines(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, gameIniPath), configLines, System.Text.Encoding.UTF8);
                 }
                 #endregion
             }
