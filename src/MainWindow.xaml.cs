@@ -755,13 +755,11 @@ namespace MelreNix
                     if (theprocess.MainWindowTitle.Contains("UE4-WM"))
                     {
                         f += "\nFatal error found  ";
-                        var r = theprocess.StandardOutput;
                     }
                     if (theprocess.MainWindowTitle.Contains("63 Days"))
                     {
                         f += "\n63 Days found  ";
                         DCProc = theprocess;
-                        var r = theprocess.StandardOutput;
                     }
                 }
 
