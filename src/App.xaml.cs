@@ -60,6 +60,7 @@ namespace MelreNix
                 Logger.Init(LookForGogMode(e));
 
                 Logger.Log("MelreNix starts.");
+                CheckSettings();
                    var startSteam = CheckMutex();
                    if (startSteam)
                    {
