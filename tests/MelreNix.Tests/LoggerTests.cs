@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -24,6 +25,18 @@ namespace MelreNix.Tests
             Assert.Contains("second line", log);
             Assert.DoesNotContain("line while closed", log);
             Assert.Contains("line after continue", log);
+        }
+
+        [Fact]
+        public void InitInGogMode_LogsIntoGameSavedLogs_BesideGameLogAndDxDiagReport()
+        {
+            Logger.Init(true);
+            Logger.Log("gog line");
+
+            string gogLogDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "WM", "Saved", "Logs"));
+            Assert.Contains("gog line", File.ReadAllText(Path.Combine(gogLogDirectory, "MelreNix.log")));
+            Assert.Equal(gogLogDirectory, Path.GetFullPath(Path.GetDirectoryName(Logger.dcLogPath)));
+            Assert.Equal(gogLogDirectory, Path.GetFullPath(Path.GetDirectoryName(Logger.dxDiagLogPath)));
         }
     }
 }
