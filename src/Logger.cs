@@ -23,7 +23,8 @@ namespace MelreNix
         private static bool _isClosed = true;
 
         /// <summary>
-        /// The Saved folder is ..\Saved for Steam and ..\WM\Saved for GOG, as in CrashDetector.
+        /// The Saved folder is ..\Saved for Steam, as in MelreNixChanger, and ..\WM\Saved for GOG, as
+        /// in CrashDetector.
         /// </summary>
         public static void Init(bool gogMode)
         {
