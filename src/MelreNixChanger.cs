@@ -197,8 +197,8 @@ namespace MelreNix
 
         /// <summary>
         /// Each section is read from its header up to the first empty line or the end of the file.
-        /// Lines without '=' are skipped, and later duplicates overwrite earlier ones. Only the
-        /// text between the first and second '=' is kept as the value.
+        /// Lines without '=' are skipped, and later duplicates overwrite earlier ones. All the text
+        /// after the first '=' is kept as the value.
         /// </summary>
         private void ReadConfig(Dictionary<string,string> tempSettingsDict, Dictionary<string,string> tempScalabilityDict, Dictionary<string,string> tempGameIniDict)
         {
@@ -219,7 +219,7 @@ namespace MelreNix
                             if (String.Empty == gameUserSettingsLine[i])
                                 break;
 
-                            string[] pair = gameUserSettingsLine[i].Split('=');
+                            string[] pair = gameUserSettingsLine[i].Split(new[] { '=' }, 2);
 
                             if (pair != null && pair.Length > 1)
                                 tempSettingsDict[pair[0]] = pair[1];
@@ -236,7 +236,7 @@ namespace MelreNix
                             if (String.IsNullOrEmpty(gameUserSettingsLine[i]))
                                 break;
 
-                            string[] pair = gameUserSettingsLine[i].Split('=');
+                            string[] pair = gameUserSettingsLine[i].Split(new[] { '=' }, 2);
 
                             if (pair != null && pair.Length > 1)
                                 tempScalabilityDict[pair[0]] = pair[1];
@@ -255,7 +255,7 @@ namespace MelreNix
                             if (String.IsNullOrEmpty(gameIniLine[i]))
                                 break;
 
-                            string[] pair = gameIniLine[i].Split('=');
+                            string[] pair = gameIniLine[i].Split(new[] { '=' }, 2);
 
                             if (pair != null && pair.Length > 1)
                                 tempGameIniDict[pair[0]] = pair[1];
@@ -421,7 +421,7 @@ namespace MelreNix
 
                         if (isGameInstanceolSection)
                         {
-                            string[] pair = configLines[i].Split('=');
+                            string[] pair = configLines[i].Split(new[] { '=' }, 2);
                             if (pair != null && pair.Length > 0)
                             {
                                 if (gameIniDict.ContainsKey(pair[0]))
@@ -431,8 +431,8 @@ namespace MelreNix
                                 }
                                 else
                                 {
-                                    // Keys not in the table are rebuilt from their first two
-                                    // '='-separated parts.
+                                    // Keys not in the table are rebuilt from the key and all the
+                                    // text after the first '='.
                                     if (pair.Length > 1)
                                         configLines[i] = pair[0] + "=" + pair[1];
                                     Logger.LogWarning("Can't find key in config dictionary: " + pair[0]);
