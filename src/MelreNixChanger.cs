@@ -319,7 +319,9 @@ namespace MelreNix
                     {
                         file.BaseStream.CopyTo(memstream);
                         var bytes = memstream.ToArray();
-                        content = System.Text.Encoding.UTF8.GetString(bytes);
+                        // The byte order mark from an earlier write is dropped, so a header on
+                        // the first line still matches.
+                        content = System.Text.Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');
                         // Splits on CRLF only, so a file with bare LF line ends is read as one
                         // long line and no header matches.
                         configLines = content.Split(new[] { "\r\n" }, StringSplitOptions.None);
@@ -402,7 +404,7 @@ namespace MelreNix
                     {
                         file.BaseStream.CopyTo(memstream);
                         var bytes = memstream.ToArray();
-                        content = System.Text.Encoding.UTF8.GetString(bytes);
+                        content = System.Text.Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');
                         configLines = content.Split(new[] { "\r\n" }, StringSplitOptions.None);
                     }
                     for (int i = 0; i < configLines.Length; i++)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using Xunit;
 
 namespace MelreNix.Tests
@@ -25,14 +26,14 @@ namespace MelreNix.Tests
         }
 
         [Fact]
-        public void SetConfig_FromAnotherFolder_WritesLevel_AndKeepsValuesHoldingEquals()
+        public void SetConfig_FromAnotherFolder_OnFilesWithByteOrderMark_WritesLevel_AndKeepsValuesHoldingEquals()
         {
             string configDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Saved", "Config", "WindowsNoEditor");
             string gameUserIni = Path.Combine(configDir, "GameUserSettings.ini");
             string gameIni = Path.Combine(configDir, "Game.ini");
             Directory.CreateDirectory(configDir);
-            File.WriteAllText(gameUserIni, "[/Script/Anc.AncGameUserSettings]\r\nAmbientOcclusion=0\r\nLastResolution=(X=1920,Y=1080)\r\n\r\n[ScalabilityGroups]\r\nsg.ShadowQuality=0\r\n");
-            File.WriteAllText(gameIni, "[/Game/Blueprints/Game/BP_AncestorsGameInstance.BP_AncestorsGameInstance_C]\r\nDecalsLifetime=0\r\nSlot=(Name=A,Index=1)\r\nSlot=(Name=A,Index=1)\r\n");
+            File.WriteAllText(gameUserIni, "[/Script/Anc.AncGameUserSettings]\r\nAmbientOcclusion=0\r\nLastResolution=(X=1920,Y=1080)\r\n\r\n[ScalabilityGroups]\r\nsg.ShadowQuality=0\r\n", Encoding.UTF8);
+            File.WriteAllText(gameIni, "[/Game/Blueprints/Game/BP_AncestorsGameInstance.BP_AncestorsGameInstance_C]\r\nDecalsLifetime=0\r\nSlot=(Name=A,Index=1)\r\nSlot=(Name=A,Index=1)\r\n", Encoding.UTF8);
             string currentDirectory = Environment.CurrentDirectory;
             Environment.CurrentDirectory = Path.GetTempPath();
             try
