@@ -343,9 +343,8 @@ namespace MelreNix
 
         private MelreNixChanger.Details GetDetailsFromBenchmarkScore(string scoreString)
         {
-            // Text that doesn't parse, including scores beyond 32767, leaves score at 0 and yields
-            // LOW.
-            Int16.TryParse(scoreString, out Int16 score);
+            // Text that doesn't parse leaves score at 0 and yields LOW.
+            Int32.TryParse(scoreString, out Int32 score);
             if (score >= _highSettingsScore)
             {
                 return MelreNixChanger.Details.HIGH;
