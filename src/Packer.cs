@@ -82,37 +82,43 @@ namespace MelreNix
         public void AddDirectoryToZip(string directoryToAdd)
         {
             // Closes the logger while packing, so the log file itself can be read and added, and
-            // resumes it afterwards. Anything logged in between is not written to the file.
+            // resumes it afterwards, also when a file can't be added. Anything logged in between
+            // is not written to the file.
             string[] files = Directory.GetFiles(directoryToAdd, "*", SearchOption.AllDirectories);
             Logger.Log("Adding " + files.Length + " files to zip. From directory: " + directoryToAdd);
             Logger.Log("Packing files - closing log file so the packer could zip it.");
             Logger.Close();
             int amountOfWmFiles = 0;
-            for (int i = 0; i < files.Length; ++i)
+            try
             {
-                string filename = files[i];
-                // Skips any path containing "Sent", so reports that were already uploaded are not
-                // packed again.
-                if (filename.Contains("Sent"))
+                for (int i = 0; i < files.Length; ++i)
                 {
-                    continue;
+                    string filename = files[i];
+                    // Skips any path containing "Sent", so reports that were already uploaded are not
+                    // packed again.
+                    if (filename.Contains("Sent"))
+                    {
+                        continue;
+                    }
+                    string insideZipDir = filename.Substring(directoryToAdd.Length);
+                    // New dumps, the ones outside OldCrashes, get a "WM_" prefix inside the archive.
+                    // Replace acts on every occurrence of the file name in the relative path.
+                    if (filename.Contains(".dmp") && !filename.Contains(@"OldCrashes"))
+                    {
+
+                        string orginalDumpFilename = Path.GetFileName(insideZipDir);
+                        insideZipDir = insideZipDir.Replace(orginalDumpFilename, @"WM_" + orginalDumpFilename);
+
+                        amountOfWmFiles++;
+                    }
+
+                    AddFileToZip(filename, insideZipDir);
                 }
-                string insideZipDir = filename.Substring(directoryToAdd.Length);
-                // New dumps, the ones outside OldCrashes, get a "WM_" prefix inside the archive.
-                // Replace acts on every occurrence of the file name in the relative path.
-                if (filename.Contains(".dmp") && !filename.Contains(@"OldCrashes"))
-                {
-
-                    string orginalDumpFilename = Path.GetFileName(insideZipDir);
-                    insideZipDir = insideZipDir.Replace(orginalDumpFilename, @"WM_" + orginalDumpFilename);
-
-                    amountOfWmFiles++;
-                }
-
-                AddFileToZip(filename, insideZipDir);
             }
-
-            Logger.Continue();
+            finally
+            {
+                Logger.Continue();
+            }
         }
 
         private void GZipCompression()
