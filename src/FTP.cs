@@ -41,7 +41,7 @@ namespace MelreNix
         public static void CreateDirectory(string directory)
         {
             var request = WebRequest.Create("ftp://crashreports.example/" + directory);
-            request.Method = WebRequestMethods.Ftp.ListDirectory;
+            request.Method = WebRequestMethods.Ftp.MakeDirectory;
             request.Credentials = new NetworkCredential(_ftpUsername, DecodeSecure(GetPassword()));
             using (var response = (FtpWebResponse) request.GetResponse())
             {
