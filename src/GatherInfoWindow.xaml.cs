@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace MelreNix
 {
@@ -34,10 +35,11 @@ namespace MelreNix
         }
 
         //The button click, starts and stops the timer, also shows the wait cursor
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private async void Button_Click(object sender, RoutedEventArgs e)
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            Thread.Sleep(5000);
+            // Waits without blocking the UI thread, so the window keeps repainting.
+            await Task.Delay(5000);
             // 330000 ticks of 100 ns is 33 ms, which is about 30 rotation steps per second.
             TimeSpan oneSecond = new TimeSpan(330000);
             // The first click creates and starts the timer. Later clicks toggle it, and the wait
