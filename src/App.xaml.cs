@@ -39,8 +39,8 @@ namespace MelreNix
 
         public static string buildVersion;
         public static string win64Path = @"..\WM\Binaries\Win64\" + ProjectName + "-Win64-Shipping.exe";
-        public static string win64PathTest = @"..\WM\Binaries\Win64\" + ProjectName + @"\-Win64-Test.exe";
-        public static string win64GOGPath = @"..\WM \Binaries\GOG64\" + ProjectName + "-Gog64-Shipping.exe";
+        public static string win64PathTest = @"..\WM\Binaries\Win64\" + ProjectName + "-Win64-Test.exe";
+        public static string win64GOGPath = @"..\WM\Binaries\GOG64\" + ProjectName + "-Gog64-Shipping.exe";
         public static string win64GOGPathTest = @"..\WM\Binaries\GOG64\" + ProjectName + "-Gog64-Test.exe";
         public static string binDirGOG = @"..\WM\Binaries\GOG64";
         private Mutex mainMutex;
