@@ -657,7 +657,7 @@ namespace MelreNix
 
                     var exitedInTime = p.WaitForExit(TimeoutMsec);
                     Logger.Log("Process Execution time: " + sw.ElapsedMilliseconds);
-                    Logger.Log("DX Diag returned with: " + (exitedInTime ? "Success" : "Failure(Timeout)" + p.ExitCode));
+                    Logger.Log("DX Diag returned with: " + (exitedInTime ? "Success " + p.ExitCode : "Failure(Timeout)"));
                     
 
 
